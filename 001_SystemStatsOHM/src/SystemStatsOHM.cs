@@ -82,6 +82,7 @@ namespace SystemStatsOHM
 
             cpuTempSensors = new LinkedList<ISensor>();
             gpuTempSensors = new LinkedList<ISensor>();
+            coreCount = 0;
             
             computer.Open();
             computer.CPUEnabled = true; //enable in open hardware monitor library
@@ -475,11 +476,11 @@ namespace SystemStatsOHM
 
         public static void sendToGameSense(string title, string[] lines, int cmd)
         {
-            byte[] byteTitle = System.Text.Encoding.UTF8.GetBytes(title);
+            byte[] byteTitle = System.Text.Encoding.UTF8.GetBytes(title + "\0");
 
-            byte[] byteLine1 = System.Text.Encoding.UTF8.GetBytes(lines[0]);
+            byte[] byteLine1 = System.Text.Encoding.UTF8.GetBytes(lines[0] + "\0");
 
-            byte[] byteLine2 = System.Text.Encoding.UTF8.GetBytes(lines[1]);
+            byte[] byteLine2 = System.Text.Encoding.UTF8.GetBytes(lines[1] + "\0");
             // Command 3 is the temperature screen and goes to its own native entry point. All
             // other commands use the general event.
             if (cmd != 3)

@@ -1,0 +1,3 @@
+module sysstatsgo
+
+go 1.19

@@ -1,0 +1,3 @@
+module gamesense
+
+go 1.19
