@@ -111,10 +111,6 @@ func sendEvent(event, title, line1, line2 string) {
 
 //export sendGameSenseEvent
 func sendGameSenseEvent(title, line1, line2 *C.char, cmd C.int) {
-	if cmd < 0 || int(cmd) >= len(events) {
-		fmt.Println("GameSense: no screen for cmd", cmd)
-		return
-	}
 	sendEvent(events[cmd], C.GoString(title), C.GoString(line1), C.GoString(line2))
 }
 

@@ -10,11 +10,10 @@ using Xunit;
 // The start as the README gives it: the GameSense stand-in, then runStatsElevated in the output folder.
 public class StartTests
 {
-    static string root = AppContext.BaseDirectory;
     readonly List<Process> started = new List<Process>();
     readonly BlockingCollection<string> printed = new BlockingCollection<string>();
 
-    Process Start(string file, string arguments, string folder, string programData)
+    Process Start(string file, string arguments, string folder, string programData, bool keepPrinted)
     {
         var info = new ProcessStartInfo(file, arguments)
         {
@@ -26,7 +25,7 @@ public class StartTests
         info.Environment.Remove("OHM_SENSORS");
         var process = Process.Start(info);
         started.Add(process);
-        process.OutputDataReceived += (sender, e) => { if (e.Data != null && file == "go") printed.Add(e.Data); };
+        process.OutputDataReceived += (sender, e) => { if (e.Data != null && keepPrinted) printed.Add(e.Data); };
         process.BeginOutputReadLine();
         return process;
     }
@@ -43,10 +42,7 @@ public class StartTests
     [Fact]
     public void ScreensSettingsAndTheEndFollowRunStatsElevated()
     {
-        while (!File.Exists(Path.Combine(root, "SystemStats.slnx")))
-        {
-            root = Path.GetDirectoryName(root.TrimEnd('/'));
-        }
+        string root = Repo.Root;
         string bin = Path.Combine(root, "bin"), config = Path.Combine(bin, "SystemStatsOHM.dll.config");
         string programData = Directory.CreateTempSubdirectory("programdata").FullName;
         string original = File.ReadAllText(config);
@@ -54,9 +50,9 @@ public class StartTests
         {
             string appConfig = File.ReadAllText(Path.Combine(root, "001_SystemStatsOHM", "App.config"));
             File.WriteAllText(config, appConfig.Replace("\"timebetweenscreens\" value=\"10\"", "\"timebetweenscreens\" value=\"1\""));
-            var gameSense = Start("go", "run .", Path.Combine(root, "stubs", "GameSense"), programData);
+            var gameSense = Start("go", "run .", Path.Combine(root, "stubs", "GameSense"), programData, true);
             Assert.StartsWith("GameSense stand-in listening on", Printed());
-            var runStats = Start(Path.Combine(bin, "runStatsElevated"), "runStatsElevated.exe", bin, programData);
+            var runStats = Start(Path.Combine(bin, "runStatsElevated"), "runStatsElevated.exe", bin, programData, false);
 
             var expected = new[] { "CPU | CPU | 23.4 % | 3.6 GHz", "GPU | GPU | 31 % | 1.4 GHz", "MEM | MEM | ", "TEMP | TEMP. | CPU: 46.5 °C | GPU: 52 °C" };
             foreach (string screen in expected)

@@ -12,6 +12,14 @@ using System.Threading;
 using Xunit;
 using Program = SystemStatsOHM.SystemStatsOHM;
 
+public static class Repo
+{
+    public static readonly string Root = Find(AppContext.BaseDirectory);
+
+    private static string Find(string folder) =>
+        File.Exists(Path.Combine(folder, "SystemStats.slnx")) ? folder : Find(Path.GetDirectoryName(folder.TrimEnd('/')));
+}
+
 // A GameSense server of the tests' own: it records each game event and hands out queued settings.
 public class GameSenseListener
 {
@@ -70,12 +78,7 @@ public class SystemStatsOHMTests
 
     static SystemStatsOHMTests()
     {
-        string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SystemStats.slnx")))
-        {
-            root = Path.GetDirectoryName(root.TrimEnd('/'));
-        }
-        File.Copy(Path.Combine(root, "001_SystemStatsOHM", "App.config"), config);
+        File.Copy(Path.Combine(Repo.Root, "001_SystemStatsOHM", "App.config"), config);
         AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", config);
         Environment.SetEnvironmentVariable("OHM_SENSORS", sensors);
         ServerAt(server.Address);
