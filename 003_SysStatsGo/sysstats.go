@@ -54,29 +54,27 @@ func comsInit() {
 }
 
 // call sends one request to the server and gives its body; a failure is written on one line.
-func call(method, endpoint string, body interface{}) ([]byte, bool) {
+func call(method, endpoint string, body interface{}) []byte {
 	data, _ := json.Marshal(body)
 	req, err := http.NewRequest(method, "http://"+address+endpoint, bytes.NewReader(data))
-	if err != nil {
-		fmt.Println("GameSense", endpoint+":", err)
-		return nil, false
+	var resp *http.Response
+	if err == nil {
+		req.Header.Set("Content-Type", "application/json")
+		resp, err = client.Do(req)
 	}
-	req.Header.Set("Content-Type", "application/json")
-	resp, err := client.Do(req)
-	if err != nil {
-		fmt.Println("GameSense", endpoint+":", err)
-		return nil, false
-	}
-	defer resp.Body.Close()
-	reply, err := io.ReadAll(resp.Body)
-	if err == nil && resp.StatusCode != http.StatusOK {
-		err = fmt.Errorf("%s %s", resp.Status, strings.TrimSpace(string(reply)))
+	var reply []byte
+	if err == nil {
+		defer resp.Body.Close()
+		reply, err = io.ReadAll(resp.Body)
+		if err == nil && resp.StatusCode != http.StatusOK {
+			err = fmt.Errorf("%s %s", resp.Status, strings.TrimSpace(string(reply)))
+		}
 	}
 	if err != nil {
 		fmt.Println("GameSense", endpoint+":", err)
-		return nil, false
+		return nil
 	}
-	return reply, true
+	return reply
 }
 
 type line struct {
@@ -150,8 +148,7 @@ func MEM_data() {
 //
 //export pollSettingsChanges
 func pollSettingsChanges() *C.char {
-	reply, _ := call("GET", "/poll_settings", nil)
 	C.free(unsafe.Pointer(lastPoll))
-	lastPoll = C.CString(string(reply))
+	lastPoll = C.CString(string(call("GET", "/poll_settings", nil)))
 	return lastPoll
 }

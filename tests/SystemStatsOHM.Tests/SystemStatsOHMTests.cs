@@ -28,12 +28,19 @@ public class GameSenseListener
     public readonly string Address;
     private readonly HttpListener http = new HttpListener();
 
-    public GameSenseListener()
+    // An address on this machine that nothing listens on.
+    public static string FreeAddress()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        Address = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+        string address = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return address;
+    }
+
+    public GameSenseListener()
+    {
+        Address = FreeAddress();
         http.Prefixes.Add("http://" + Address + "/");
         http.Start();
         new Thread(Serve) { IsBackground = true }.Start();
@@ -204,13 +211,9 @@ public class SystemStatsOHMTests
     [Fact]
     public void NoServerEndsNothing()
     {
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        string address = "127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
         try
         {
-            ServerAt(address);
+            ServerAt(GameSenseListener.FreeAddress());
             Program.sendToGameSense("CPU", new[] { "12.5 %", "3.6 GHz" }, 0);
             Program.MEM_data();
             Assert.Equal("", Poll());
