@@ -206,11 +206,11 @@ namespace SystemStatsOHM
                     hw.Update();
                     foreach (var sensor in cpuSensors)
                     {
-                        if (sensor.SensorType == SensorType.Clock && sensor.Name != "Bus Speed")
+                        if (sensor.SensorType == SensorType.Clock && sensor.Name != "Bus Speed" && sensor.Value != null)
                         {
                             cpuClock += (double)sensor.Value;
                         }
-                        else if (sensor.SensorType == SensorType.Load && sensor.Name == "CPU Total")
+                        else if (sensor.SensorType == SensorType.Load && sensor.Name == "CPU Total" && sensor.Value != null)
                         {
                             cpuLoad = (double)sensor.Value;
                         }
@@ -254,11 +254,11 @@ namespace SystemStatsOHM
 
                     foreach (var sensor in gpuSensors)
                     {
-                        if (sensor.SensorType == SensorType.Load && sensor.Name == "GPU Core")
+                        if (sensor.SensorType == SensorType.Load && sensor.Name == "GPU Core" && sensor.Value != null)
                         {
                             gpuLoad = (double)sensor.Value;
                         }
-                        else if (sensor.SensorType == SensorType.Clock && sensor.Name == "GPU Core")
+                        else if (sensor.SensorType == SensorType.Clock && sensor.Name == "GPU Core" && sensor.Value != null)
                         {
                             gpuClock = (double)sensor.Value;
                         }
@@ -297,17 +297,16 @@ namespace SystemStatsOHM
                         int validSensorCount = 0;
                         foreach (var sensor in cpuTempSensors)
                         {
-                            if (sensor.SensorType == SensorType.Temperature && sensor.Name != "GPU Core")
+                            if (sensor.SensorType == SensorType.Temperature && sensor.Name != "GPU Core" && sensor.Value != null)
                             {
                                 coreTemp += (double)sensor.Value;
                                 validSensorCount++;
                             }
                         }
 
-                        // Averages over coreCount, the number of CPU clock sensors, not over the
-                        // temperature sensors read. With 4 clocks and temperatures of 50, 52, 54
-                        // and 56 this gives 212 / 4 = 53.0.
-                        double coreTempAvg = (double)Math.Round((coreTemp / coreCount), 1);
+                        // Averages over the temperature sensors read. With temperatures of 50, 52,
+                        // 54 and 56 this gives 212 / 4 = 53.0.
+                        double coreTempAvg = (double)Math.Round((coreTemp / validSensorCount), 1);
 
                         if (validSensorCount == 0)
                         {

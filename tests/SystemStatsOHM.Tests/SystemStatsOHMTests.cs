@@ -137,6 +137,12 @@ public class SystemStatsOHMTests
 
         File.WriteAllText(sensors, Sensors("50 52 54 56", "58", "65", "50"));
         Assert.Equal("50 %", Program.GetCPUStats()[0]);
+
+        // Sensors that lose their reading: CPU load, GPU load, the first CPU temperature.
+        File.WriteAllText(sensors, Sensors("50 52 54 56", "58", "65", "").Replace("#1|50", "#1|").Replace("|40\n", "|\n"));
+        Assert.Equal("0 %", Program.GetCPUStats()[0]);
+        Assert.Equal(new[] { "0 %", "1.5 GHz" }, Program.GetGPUStats());
+        Assert.Equal("CPU: Unknown °C", Program.GetTempStats()[0]);
     }
 
     [Theory]
