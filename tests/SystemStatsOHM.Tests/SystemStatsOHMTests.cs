@@ -99,11 +99,9 @@ public class SystemStatsOHMTests
         Program.comsInit();
     }
 
-    const string Cpu = "CPU|Test CPU|Clock|Bus Speed|100\nCPU|Test CPU|Load|CPU Total|12.5\n";
-
     static string Sensors(string coreTemps, string package, string gpuTemp, string load = "12.5")
     {
-        var text = new StringBuilder(Cpu.Replace("12.5", load));
+        var text = new StringBuilder($"CPU|Test CPU|Clock|Bus Speed|100\nCPU|Test CPU|Load|CPU Total|{load}\n");
         for (int i = 1; i <= 4; i++)
         {
             text.Append($"CPU|Test CPU|Clock|CPU Core #{i}|3600\n");
