@@ -48,7 +48,7 @@ public class StartTests
         string original = File.ReadAllText(config);
         try
         {
-            string appConfig = File.ReadAllText(Path.Combine(root, "001_SystemStatsOHM", "App.config"));
+            string appConfig = File.ReadAllText(Path.Combine(root, "SystemStatsOHM", "App.config"));
             File.WriteAllText(config, appConfig.Replace("\"timebetweenscreens\" value=\"10\"", "\"timebetweenscreens\" value=\"1\""));
             var gameSense = Start("go", "run .", Path.Combine(root, "stubs", "GameSense"), programData, true);
             Assert.StartsWith("GameSense stand-in listening on", Printed());

@@ -85,7 +85,7 @@ public class SystemStatsOHMTests
 
     static SystemStatsOHMTests()
     {
-        File.Copy(Path.Combine(Repo.Root, "001_SystemStatsOHM", "App.config"), config);
+        File.Copy(Path.Combine(Repo.Root, "SystemStatsOHM", "App.config"), config);
         AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", config);
         Environment.SetEnvironmentVariable("OHM_SENSORS", sensors);
         ServerAt(server.Address);
