@@ -429,35 +429,35 @@ namespace SystemStatsOHM
 
                         // Takes firstSpace characters starting after the brace, so the trailing
                         // space is included. bool.Parse accepts surrounding whitespace.
-                        string val2 = comMessage.Substring(1, firstSpace);
-                        Console.WriteLine(val2);
-                        bool cpuFlag = bool.Parse(val2);
+                        string cpuValue = comMessage.Substring(1, firstSpace);
+                        Console.WriteLine(cpuValue);
+                        bool cpuFlag = bool.Parse(cpuValue);
 
                         comMessage = comMessage.Substring(firstSpace + 1);
 
 
                         int secondSpace = comMessage.IndexOf(" ");
 
-                        string val3 = comMessage.Substring(0, secondSpace);
-                        Console.WriteLine(val3);
-                        bool gpuFlag = bool.Parse(val3);
+                        string gpuValue = comMessage.Substring(0, secondSpace);
+                        Console.WriteLine(gpuValue);
+                        bool gpuFlag = bool.Parse(gpuValue);
 
                         comMessage = comMessage.Substring(secondSpace + 1);
 
 
                         int thirdSpace = comMessage.IndexOf(" ");
 
-                        string val4 = comMessage.Substring(0, thirdSpace);
-                        Console.WriteLine(val4);
-                        bool memFlag = bool.Parse(val4);
+                        string memValue = comMessage.Substring(0, thirdSpace);
+                        Console.WriteLine(memValue);
+                        bool memFlag = bool.Parse(memValue);
 
                         comMessage = comMessage.Substring(thirdSpace + 1);
 
 
-                        int forthSpace = comMessage.IndexOf("}");
+                        int closingBrace = comMessage.IndexOf("}");
 
-                        string val5 = comMessage.Substring(0, forthSpace);
-                        int poll = int.Parse(val5);
+                        string pollValue = comMessage.Substring(0, closingBrace);
+                        int poll = int.Parse(pollValue);
 
                         Console.WriteLine(poll);
 
@@ -492,7 +492,7 @@ namespace SystemStatsOHM
             }
         }
 
-        private static void writeConfigFile(string settting, string value)
+        private static void writeConfigFile(string setting, string value)
         {
             try
             {
@@ -500,13 +500,13 @@ namespace SystemStatsOHM
                 var settings = configFile.AppSettings.Settings;
                 // Adds a missing key instead of assigning to it, since the indexer returns null
                 // for keys that do not exist.
-                if (settings[settting] == null)
+                if (settings[setting] == null)
                 {
-                    settings.Add(settting, value);
+                    settings.Add(setting, value);
                 }
                 else
                 {
-                    settings[settting].Value = value;
+                    settings[setting].Value = value;
                 }
                 // Only modified entries are written. RefreshSection makes the next
                 // ConfigurationManager.AppSettings read return the new values instead of the

@@ -10,7 +10,7 @@ namespace runStatsElevated
 
 		public static int RunElevated(string exeName, string parameters)
 		{
-			int er = 0;
+			int exitCode = 0;
 			// Lowering priority here does not pass to the elevated child.
 			System.Diagnostics.Process.GetCurrentProcess().PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal;
 			System.Diagnostics.ProcessStartInfo processInfo = new System.Diagnostics.ProcessStartInfo();
@@ -26,14 +26,14 @@ namespace runStatsElevated
 			{
 				System.Diagnostics.Process p = System.Diagnostics.Process.Start(processInfo);
 				p.WaitForExit();
-				er = p.ExitCode;
+				exitCode = p.ExitCode;
 			}
 			catch
 			{
-				er = -1;
+				exitCode = -1;
 			}
 
-			return er;
+			return exitCode;
 		}
 	}
 }
