@@ -224,7 +224,7 @@ namespace SystemStatsOHM
                     cpuClock /= coreCount;
 
                     values[0] = cpuLoad + " %";
-                    values[1] = MhzToGhz(cpuClock).ToString();
+                    values[1] = MhzToGhz(cpuClock);
                     
                     // Only the first CPU in the hardware list is reported.
                     break;
@@ -306,7 +306,7 @@ namespace SystemStatsOHM
 
                         // Averages over the temperature sensors read. With temperatures of 50, 52,
                         // 54 and 56 this gives 212 / 4 = 53.0.
-                        double coreTempAvg = (double)Math.Round((coreTemp / validSensorCount), 1);
+                        double coreTempAvg = Math.Round((coreTemp / validSensorCount), 1);
 
                         if (validSensorCount == 0)
                         {
