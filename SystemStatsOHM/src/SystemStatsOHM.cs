@@ -396,9 +396,7 @@ namespace SystemStatsOHM
                     Environment.Exit(0);
                 }
 
-                IntPtr pollResult = pollSettingsChanges();
-
-                string comMessage = Marshal.PtrToStringAnsi(pollResult);
+                string comMessage = Marshal.PtrToStringAnsi(pollSettingsChanges());
 
 
 
@@ -545,8 +543,7 @@ namespace SystemStatsOHM
             if (CPUValue.ToLower() == "true")
             {
                 CPUflag = true;
-                Action CPU = new Action(() => sendToGameSense("CPU", GetCPUStats(), 0));
-                actionList.AddLast(CPU);
+                actionList.AddLast(() => sendToGameSense("CPU", GetCPUStats(), 0));
             }
             else
             {
@@ -564,9 +561,7 @@ namespace SystemStatsOHM
                 else
                 {
                     GPUflag = true;
-                    Action GPU = new Action(() => sendToGameSense("GPU", GetGPUStats(), 1));
-
-                    actionList.AddLast(GPU);
+                    actionList.AddLast(() => sendToGameSense("GPU", GetGPUStats(), 1));
                 }
                     
                 
@@ -580,8 +575,7 @@ namespace SystemStatsOHM
             if (MEMValue.ToLower() == "true")
             {
                 MEMflag = true;
-                Action MEM = new Action(() => MEM_data());
-                actionList.AddLast(MEM);
+                actionList.AddLast(() => MEM_data());
 
             }
             else
@@ -591,10 +585,7 @@ namespace SystemStatsOHM
             if (TEMPValue.ToLower() == "true")
             {
                 TEMPflag = true;
-                Action TEMPS = new Action(() => sendToGameSense("TEMP.", GetTempStats(), 3));
-
-
-                actionList.AddLast(TEMPS);
+                actionList.AddLast(() => sendToGameSense("TEMP.", GetTempStats(), 3));
             }
             else
             {
